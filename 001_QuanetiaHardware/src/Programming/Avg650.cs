@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Quanetia.Utility;
 using Quanetia.Hardware.Data;
 using Quanetia.Hardware.Intel;
 using System.Diagnostics;
@@ -14,7 +13,7 @@ namespace Quanetia.Hardware.Programming
         {
             this.ProductSeries = "AVG650";
 
-            this.Processor = Quanetia.Hardware.Data.LPC2xxx.Devices.LPC2129;
+            this.Processor = LPC2xxx.Devices.LPC2129;
             this.ProcessorClock = "10000";
 
             this.DefaultProgrammingBaudRate = 38400;
@@ -22,7 +21,7 @@ namespace Quanetia.Hardware.Programming
             this.BaudRates = new int[] { 115200 };
         }
 
-        public override void SetupHardwareControl(Quanetia.Hardware.Data.LPC2xxx device)
+        public override void SetupHardwareControl(LPC2xxx device)
         {
 
             device.ResetControl = LPC2xxx.ControlSignals.DTR; // DTR = RESET

@@ -1021,7 +1021,7 @@ namespace Quanetia.Hardware.Programming
 
         public enum Devices
         {
-            None,
+            Unknown,
             LPC2129,
             LPC2292,
             LPC2388,

@@ -51,7 +51,7 @@ namespace Quanetia.Hardware.Programming
                 case "TVG-660-CDMA":
                 case "TVG-660-EDGE":
                 case "TVG-660-3G":
-                    avg = new AVG660();
+                    avg = new AVG600();
                     break;
                 case "AVG-550-Lite":
                 case "AVG-650":
