@@ -608,7 +608,7 @@ namespace HandyCAN3
 
                             // Throws away stale input and then waits 2 s so the device is ready
                             // before the auth command is sent.
-                            serial.ReadExisting();
+                            serial.DiscardInBuffer();
                             System.Threading.Thread.Sleep(2000);
 
                             int oldTimeout = serial.ReadTimeout;
