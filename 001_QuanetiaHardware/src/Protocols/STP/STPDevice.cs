@@ -836,13 +836,14 @@ namespace Quanetia.Hardware.Protocols.STP
                             device.RecvStp(device.ManagementChannel, ref chanrxbuffer);
                             if (chanrxbuffer != null)
                             {
-                                // A reply whose first byte is 1 means success. The channel ID is
-                                // still taken from byte 1 when the request failed.
-                                if (chanrxbuffer[0] != 1)
+                                // RecvStp gives the whole frame, so the payload starts at byte 3.
+                                // A reply whose first payload byte is 1 means success. The channel
+                                // ID is still taken from the next byte when the request failed.
+                                if (chanrxbuffer[3] != 1)
                                 {
                                     bFailed = true;
                                 }
-                                device.m_Channels[i].ID = (STPComponentID)chanrxbuffer[1];
+                                device.m_Channels[i].ID = (STPComponentID)chanrxbuffer[4];
                             }
                             device.ManagementChannelEvent.Reset();
                         }
@@ -1150,13 +1151,13 @@ namespace Quanetia.Hardware.Protocols.STP
             {
                 byte[] chanrxbuffer = new byte[2];
                 RecvStp(ManagementChannel, ref chanrxbuffer);
-                // The reply's first byte is 1 on success, and byte 1 carries the channel ID the
-                // unit assigned.
-                if (chanrxbuffer[0] != 1)
+                // RecvStp gives the whole frame, so the payload starts at byte 3. Its first byte
+                // is 1 on success, and the next carries the channel ID the unit assigned.
+                if (chanrxbuffer[3] != 1)
                 {
                     bFailed = true;
                 }
-                m_Channels[(int)channelID].ID = (STPComponentID)chanrxbuffer[1];
+                m_Channels[(int)channelID].ID = (STPComponentID)chanrxbuffer[4];
             }
             else
             {
@@ -1531,10 +1532,12 @@ namespace Quanetia.Hardware.Protocols.STP
                 return STPError.NotConnected;
             }
 
-            // The event is not reset first, so a management reply still pending can be read as the
-            // time. The result is read little-endian from bytes 3 to 6: 3, 4, 5 and 6 holding
-            // 0x01, 0x02, 0x03, 0x04 give 0x04030201. If the wait or the read fails, NotConnected
-            // is returned.
+            // Old replies are cleared and the event reset first, as CreateChannel does, so a
+            // management reply still pending cannot be read as the time. The result is read
+            // little-endian from bytes 3 to 6: 3, 4, 5 and 6 holding 0x01, 0x02, 0x03, 0x04 give
+            // 0x04030201. If the wait or the read fails, NotConnected is returned.
+            ManagementChannel.ClearRxQueue();
+            ManagementChannelEvent.Reset();
             SendStp(ManagementChannel, new byte[] { 0x05, 0x07 });
             if (ManagementChannelEvent.WaitOne(STP_TIMEOUT))
             {
