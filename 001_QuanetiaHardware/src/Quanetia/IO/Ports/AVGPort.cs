@@ -153,9 +153,7 @@ namespace Quanetia.IO.Ports
                 case ConnectionTypes.USB:
                     if (usb != null)
                     {
-                        // On USB the array is converted with ToString, so the type name is sent
-                        // rather than the buffer bytes.
-                        usb.Write(buffer.ToString()); 
+                        usb.Write(buffer);
                     }
                     break;
             }

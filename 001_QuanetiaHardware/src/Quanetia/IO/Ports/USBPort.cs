@@ -486,6 +486,18 @@ namespace Quanetia.IO.Ports
 			Marshal.FreeHGlobal(pData);
 		}
 
+		/// <summary>
+		/// Sends the bytes as they are.
+		/// </summary>
+		public void Write(byte[] data)
+		{
+			UInt32 bytesWritten = 0;
+			IntPtr pData = Marshal.AllocHGlobal(data.Length);
+			Marshal.Copy(data, 0, pData, data.Length);
+			FT_Write(m_hPort, pData, (uint)data.Length, ref bytesWritten);
+			Marshal.FreeHGlobal(pData);
+		}
+
 		public void WriteLine(string data)
 		{
 			// A line already ending in NewLine is sent unchanged, so the terminator is never
