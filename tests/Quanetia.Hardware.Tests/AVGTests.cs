@@ -210,11 +210,7 @@ namespace Quanetia.Hardware.Tests
         {
             using (SerialLine line = new SerialLine("--part lpc2129 --flash-out {dir}/flash.bin"))
             {
-                byte[] image = new byte[2048];
-                for (int i = 0; i < image.Length; i++)
-                {
-                    image[i] = 0xFF;
-                }
+                byte[] image = Blank(2048);
                 Array.Copy(Pattern(0x1F0, 10), image, 0x1F0);
                 Array.Copy(Pattern(300, 11), 0, image, 0x600, 300);
                 AVG avg = Opened(line, SupportedProducts.CreateAVG("AVG-540"));

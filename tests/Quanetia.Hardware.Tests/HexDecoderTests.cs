@@ -78,11 +78,7 @@ namespace Quanetia.Hardware.Tests
         [Fact]
         public void DatFileIsDecryptedAndUnzipped()
         {
-            byte[] image = new byte[4096];
-            for (int i = 0; i < image.Length; i++)
-            {
-                image[i] = 0xFF;
-            }
+            byte[] image = Blank(4096);
             Array.Copy(Pattern(600, 5), 0, image, 2048, 600);
             string path = Path.Combine(folder, "app.dat");
             File.WriteAllBytes(path, Dat(image, DatPassword));

@@ -27,6 +27,19 @@ namespace Quanetia.Hardware.Tests
             return data;
         }
 
+        /// <summary>
+        /// An image of erased flash: every byte 0xFF.
+        /// </summary>
+        public static byte[] Blank(int count)
+        {
+            byte[] data = new byte[count];
+            for (int i = 0; i < count; i++)
+            {
+                data[i] = 0xFF;
+            }
+            return data;
+        }
+
         public static byte[] Slice(byte[] data, int start, int count)
         {
             byte[] part = new byte[count];
