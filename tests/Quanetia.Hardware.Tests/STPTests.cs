@@ -49,6 +49,12 @@ namespace Quanetia.Hardware.Tests
                 Assert.Equal(5, received.DLC);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, received.Data);
                 Assert.Null(can.WaitReceive(300));
+
+                Assert.Equal(STPError.OK, can.SetBaudrate(250000));
+                can.Transmit(new CANMessage(0x123, 2, new byte[] { 9, 8, 0, 0, 0, 0, 0, 0 }, 0, false, 0, CANMessageType.TX));
+                received = can.WaitReceive(2000);
+                Assert.Equal(0x123u, received.ID);
+                Assert.Equal(new byte[] { 9, 8 }, received.Data);
             }
             finally
             {

@@ -495,6 +495,10 @@ namespace Quanetia.Hardware.Protocols.STP
             // Marks that the next frame received on this channel is awaited as a reply.
             m_ExpectReply = true;
 
+            // Resets the event before sending, so that a signal left by frames received earlier
+            // is not taken as this request's reply.
+            this.ReceiveEvent.Reset();
+
             // Send & Receive reply
 
             m_Device.Send( this, txframe, true );
@@ -512,9 +516,6 @@ namespace Quanetia.Hardware.Protocols.STP
             }
             else
                 rc = STPConfigStatus.E_CFG_RSP_NO_RESPONSE;
-
-            // Resets the event in both outcomes so that the next request starts unsignalled.
-            this.ReceiveEvent.Reset();
 
             return rc;
         }
