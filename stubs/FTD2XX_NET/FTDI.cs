@@ -2,7 +2,7 @@
 // Only the members STPSession and STPDevice call are present. It reports one attached USB
 // device, a "Quanetia Vehicle Gateway", and emulates that gateway in-process: bytes written are
 // parsed as STP frames and the gateway's replies are queued for GetRxBytesAvailable and Read.
-// See shared/standins.md and the README.
+// See the README.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,7 +1,7 @@
 /*
  * STAND-IN for FTDI's native D2XX driver (ftd2xx.dll, which Mono looks for as libftd2xx.so) and
  * its chip-ID library (ftchipid.dll, libftchipid.so), built from this one file under both names.
- * See shared/standins.md and the README. Only the functions USBPort calls are here. They report
+ * See the README. Only the functions USBPort calls are here. They report
  * one USB device and bridge it to the serial line named by the environment variable
  * FTD2XX_DEVICE, where stubs/HandyCAN3Device answers as the unit behind the adapter.
  */

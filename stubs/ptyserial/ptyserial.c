@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the modem lines of a serial cable (see shared/standins.md and the README).
+ * STAND-IN for the modem lines of a serial cable (see the README).
  * A pseudo-terminal pair takes the cable's place, but a pty has no modem lines: TIOCMGET,
  * TIOCMSET, TIOCMBIS and TIOCMBIC fail with ENOTTY, and Mono's SerialPort.Open then throws.
  * Preloaded (LD_PRELOAD), this library answers those four requests from a per-process line

@@ -49,7 +49,8 @@ namespace Quanetia.Hardware.Tests
                 Assert.Equal(0x31, result);
                 Assert.Equal("0123456789ABCDEF", avg.UniqueID);
                 Assert.Equal("TEST PASSED ... OK, ID = 0x0123456789ABCDEF", progress[progress.Count - 1]);
-                Assert.False(File.Exists(line.PathOf("flash.bin")));
+                byte[] flash = File.ReadAllBytes(line.PathOf("flash.bin"));
+                Assert.Equal(Blank(flash.Length), flash);
             }
         }
 
@@ -117,16 +118,21 @@ namespace Quanetia.Hardware.Tests
         [Fact]
         public void EraseClearsTheUnit()
         {
-            using (SerialLine line = new SerialLine("--part lpc2129"))
+            using (SerialLine line = new SerialLine("--part lpc2129 --flash-out {dir}/flash.bin"))
             {
+                string hex = line.PathOf("app.hex");
+                WriteHex(hex, null, true, At(0x200, Pattern(600, 5)));
                 AVG500 avg = Opened(line, new AVG500());
+                Assert.True(avg.Flash(hex, new FirmwareLoader.Avg()));
+                Assert.Equal(Pattern(600, 5), Slice(File.ReadAllBytes(line.PathOf("flash.bin")), 0x200, 600));
                 int completed = 0;
                 avg.OnComplete += (o, e) => completed++;
 
                 Assert.True(avg.Erase());
                 avg.Close();
 
-                Assert.Equal("0x0201FF13", avg.ProcessorID);
+                byte[] flash = File.ReadAllBytes(line.PathOf("flash.bin"));
+                Assert.Equal(Blank(flash.Length), flash);
                 Assert.Equal(1, completed);
             }
         }

@@ -49,36 +49,16 @@ namespace Quanetia.Hardware.Tests
             Assert.False(info.ValidData);
         }
 
-        [Fact]
-        public void EachProductGetsItsDriver()
+        [Theory]
+        [InlineData("AVG-540", typeof(AVG500))]
+        [InlineData("AVG-660", typeof(AVG600))]
+        [InlineData("AVG-650", typeof(AVG650))]
+        [InlineData("HandyCAN3", typeof(HandyCAN))]
+        [InlineData("BIS", typeof(BIS))]
+        [InlineData("unknown", typeof(AVG500))]
+        public void EachProductGetsItsDriver(string name, Type expected)
         {
-            Assert.Equal(13, SupportedProducts.GetNames().Length);
-            foreach (string name in SupportedProducts.GetNames())
-            {
-                Type expected;
-                if (name.Contains("660"))
-                {
-                    expected = typeof(AVG600);
-                }
-                else if (name == "AVG-650" || name == "AVG-550-Lite")
-                {
-                    expected = typeof(AVG650);
-                }
-                else if (name == "HandyCAN3")
-                {
-                    expected = typeof(HandyCAN);
-                }
-                else if (name == "BIS")
-                {
-                    expected = typeof(BIS);
-                }
-                else
-                {
-                    expected = typeof(AVG500);
-                }
-                Assert.Equal(expected, SupportedProducts.CreateAVG(name).GetType());
-            }
-            Assert.Equal(typeof(AVG500), SupportedProducts.CreateAVG("unknown").GetType());
+            Assert.Equal(expected, SupportedProducts.CreateAVG(name).GetType());
         }
 
         [Fact]

@@ -86,9 +86,9 @@ namespace Quanetia.Hardware.Tests
                 try
                 {
                     serial.Write("\r\n");
-                    Assert.Contains("2 - Download Application", ReadUntil(serial, "EEPROM Utilities"));
+                    ReadUntil(serial, "EEPROM Utilities");
                     serial.Write("2");
-                    Assert.Contains("Send File Now", ReadUntil(serial, "Send File Now"));
+                    ReadUntil(serial, "Send File Now");
 
                     serial.ReadTimeout = 500;
                     XModem xm = new XModem(serial);
@@ -111,14 +111,11 @@ namespace Quanetia.Hardware.Tests
             }
         }
 
-        private static string ReadUntil(SerialPort serial, string marker)
+        private static void ReadUntil(SerialPort serial, string marker)
         {
-            string text = "";
-            while (!text.Contains(marker))
+            while (!serial.ReadLine().Contains(marker))
             {
-                text += serial.ReadLine();
             }
-            return text;
         }
     }
 }

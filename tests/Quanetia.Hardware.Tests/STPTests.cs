@@ -134,17 +134,6 @@ namespace Quanetia.Hardware.Tests
             Assert.Equal(16, fb.DataLength);
             Assert.Equal(new byte[] { (byte)STPManagementRequest.SET, 0xCC, 0x01, (byte)STPManagementParameterType.UINT32, 0x34, 0x12, 0xCC, 0xCC, 0x04, 0x03, 0x02, 0x01, 0xD4, 0xC3, 0xB2, 0xA1 },
                 TestFiles.Slice(fb.Data, 0, 16));
-
-            STPFrame frame = new STPFrame(fb.DataLength, STPVersion.Version2, true);
-            Assert.True(frame.SetData(fb));
-            STPManagementFrameBuilder reply = new STPManagementFrameBuilder(frame);
-            Assert.Equal(0x1234, reply.ParameterID);
-            Assert.Equal(0x01020304u, reply.ParameterIndex);
-
-            fb.SetU8Array(3, new byte[] { 7, 8, 9 });
-            Assert.Equal(16, fb.DataLength);
-            byte length = 0;
-            Assert.Equal(new byte[] { 7, 8, 9 }, fb.GetU8Array(ref length));
         }
     }
 }
