@@ -343,14 +343,14 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Sum of the bytes modulo 255, negated in eight bits.
+        /// Sum of the bytes modulo 256, negated in eight bits.
         /// </summary>
         private static byte Checksum(byte[] frame, int count)
         {
             int sum = 0;
             for (int i = 0; i < count; i++)
             {
-                sum = (sum + frame[i]) % 255;
+                sum = (sum + frame[i]) % 256;
             }
             return (byte)((~sum + 1) & 0xFF);
         }

@@ -138,6 +138,22 @@ namespace Quanetia.Hardware.Tests
         }
 
         [Fact]
+        public void EraseFailsWhenASectorStaysProgrammed()
+        {
+            using (SerialLine line = new SerialLine("--part lpc2129 --stuck-sector 5"))
+            {
+                // Sector 5 starts at 40960, the offset the failed blank check reports.
+                string hex = line.PathOf("app.hex");
+                WriteHex(hex, null, true, At(0xA000, Pattern(16, 5)));
+                AVG500 avg = Opened(line, new AVG500());
+                Assert.True(avg.Flash(hex, new FirmwareLoader.Avg()));
+
+                Assert.False(avg.Erase());
+                avg.Close();
+            }
+        }
+
+        [Fact]
         public void WrongPartStopsFlashEraseAndTest()
         {
             using (SerialLine line = new SerialLine("--part lpc2388"))

@@ -75,6 +75,9 @@ namespace Quanetia.Hardware.Tests
             Assert.True(new AVGVersion("1.2.4.0") >= dotted);
             Assert.True(dotted < new AVGVersion("0A000000"));
             Assert.Throws<ArgumentException>(() => dotted.CompareTo("1.2.3.4"));
+            Assert.False(dotted == null);
+            Assert.True(dotted != null);
+            Assert.False(dotted.Equals("1.2.3.4"));
         }
     }
 }

@@ -52,6 +52,13 @@ namespace Quanetia.Hardware.Tests
             HexDecoder decoder = new HexDecoder();
             Assert.Equal("End of hex file not found", Assert.Throws<Exception>(() => decoder.ReadFile(noEnd)).Message);
 
+            // The offset of a load that failed does not shift the next load.
+            Assert.Throws<Exception>(() => decoder.ReadHexFile(noEnd, 0x100));
+            string app = Path.Combine(folder, "app.hex");
+            WriteHex(app, null, true, At(0x200, Pattern(16, 4)));
+            decoder.ReadHexFile(app);
+            Assert.Equal(Pattern(16, 4), Slice(decoder.GetBuffer(), 0x200, 16));
+
             string unknown = Path.Combine(folder, "bad.hex");
             File.WriteAllText(unknown, ":00000007F9\r\n");
             Assert.StartsWith("Unknown Record at line 1", Assert.Throws<Exception>(() => decoder.ReadFile(unknown)).Message);

@@ -36,6 +36,7 @@ namespace Quanetia.Hardware.Tests
                 avg.Close();
 
                 Assert.NotEqual(0ul, avg.USBID);
+                Assert.Throws<Exception>(() => usb.FactoryResetEEPROM());
                 byte[] flash = File.ReadAllBytes(line.PathOf("flash.bin"));
                 Assert.Equal(0x87654321u, BitConverter.ToUInt32(flash, 0x1FC));
                 Assert.Equal(code, Slice(flash, 0x4000, 900));

@@ -152,7 +152,7 @@ namespace Quanetia.Hardware.Data
         }
         public override bool Equals(object obj)
         {
-            if (CompareTo(obj) == 0)
+            if ((obj is AVGVersion) && (CompareTo(obj) == 0))
             {
                 return true;
             }
@@ -163,16 +163,20 @@ namespace Quanetia.Hardware.Data
         #endregion
         #region overrides
         /// <summary>
-        /// A null left operand throws, and a null right operand throws inside CompareTo.
+        /// Null equals only null, so ordinary null checks work.
         /// </summary>
         public static Boolean operator ==(AVGVersion v1, AVGVersion v2)
         {
+            if (ReferenceEquals(v1, null))
+            {
+                return ReferenceEquals(v2, null);
+            }
             return v1.Equals(v2);
         }
 
         public static Boolean operator !=(AVGVersion v1, AVGVersion v2)
         {
-            return !v1.Equals(v2);
+            return !(v1 == v2);
         }
 
         public static Boolean operator >=(AVGVersion v1, AVGVersion v2)

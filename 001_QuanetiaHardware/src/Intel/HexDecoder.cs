@@ -333,8 +333,15 @@ namespace Quanetia.Hardware.Intel
         public void ReadHexFile(string FileName, uint offset)
         {
             moveToOffset = offset;
-            ReadHexFile(FileName);
-            moveToOffset = 0x00000000;
+            try
+            {
+                ReadHexFile(FileName);
+            }
+            finally
+            {
+                // Restored even when the load throws.
+                moveToOffset = 0x00000000;
+            }
         }
         
         public void ReadHexFile(string FileName)
@@ -360,126 +367,128 @@ namespace Quanetia.Hardware.Intel
             // wipe the execution start address
             this.ExecutionStartAddress = HexDecoder.DefaultExecutionStartAddressFLASH;
 
-            StreamReader sr = new StreamReader(FileName);
-
-            while (!sr.EndOfStream)
+            // The reader is closed however the load ends, a bad record included.
+            using (StreamReader sr = new StreamReader(FileName))
             {
-                string s = sr.ReadLine();
-
-                // Lines not starting with ':' are skipped; an empty line throws on s[0].
-                if (s[0] == ':')
+                while (!sr.EndOfStream)
                 {
-                    dataLen = Convert.ToUInt32(s.Substring(1, 2), 16);
-                    // Address is the 16-bit record offset plus the segment base (value << 4) and
-                    // the linear base (value << 16); both stay set until replaced.
-                    VirtAdr = moveToOffset + Convert.ToUInt32(s.Substring(3, 4), 16) + HighAdr + SegAdr;
-                    RecordTypes type = (RecordTypes)Convert.ToInt32(s.Substring(7, 2), 16);
-                    lineNumber += 1;
-                    switch (type)
+                    string s = sr.ReadLine();
+
+                    // Lines not starting with ':' are skipped; an empty line throws on s[0].
+                    if (s[0] == ':')
                     {
-                            // process the record types
-                        case RecordTypes.Data:
-                            if ((VirtAdr + dataLen) > this.buffer.Length)
-                            {
-                                throw new Exception("Exceded buffer length");
-                            }
-
-                            for (i = 0; i < dataLen; i++)
-                            {
-                                this.buffer[VirtAdr + i] = Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
-                            }
-
-                            // Marks the start and end blocks only; a record spanning three blocks
-                            // would leave the middle one unmarked. The end index uses VirtAdr +
-                            // dataLen, which can mark the next block when a record ends exactly on
-                            // a boundary.
-                            this.valid[VirtAdr / this.blockSize] = true;
-                            this.valid[(VirtAdr + dataLen) / this.blockSize] = true;
-                            break;
-                        case RecordTypes.EndOfFile:
-                            sr.Close();
-                            // A file is only accepted once an EndOfFile record is seen.
-                            return;
-                        case RecordTypes.ExtendedSegmentAddress:
-                            //ASM86/EXEHEX/HEX86 Specific
-                            if (dataLen == 2)
-                            {
-                                HighAdr = 0x00;
-                                for (i = 0; i < dataLen; i++)
+                        dataLen = Convert.ToUInt32(s.Substring(1, 2), 16);
+                        // Address is the 16-bit record offset plus the segment base (value << 4) and
+                        // the linear base (value << 16); both stay set until replaced.
+                        VirtAdr = moveToOffset + Convert.ToUInt32(s.Substring(3, 4), 16) + HighAdr + SegAdr;
+                        RecordTypes type = (RecordTypes)Convert.ToInt32(s.Substring(7, 2), 16);
+                        lineNumber += 1;
+                        switch (type)
+                        {
+                                // process the record types
+                            case RecordTypes.Data:
+                                if ((VirtAdr + dataLen) > this.buffer.Length)
                                 {
-                                    HighAdr = (HighAdr << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    throw new Exception("Exceded buffer length");
                                 }
 
-                                HighAdr <<= 4;
-                            }
-                            else
-                            {
-                                throw new Exception("Invalid Extended Segmante Address");
-                            }
-                            break;
-                        case RecordTypes.StartSegmentAddress:
-                            //ASM86/EXEHEX/HEX86 Specific
-                            if (dataLen == 4)
-                            {
-                                this.ExecutionStartAddress = 0x00;
                                 for (i = 0; i < dataLen; i++)
                                 {
-                                    this.ExecutionStartAddress = (this.ExecutionStartAddress << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    this.buffer[VirtAdr + i] = Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
                                 }
-                            }
-                            else
-                            {
-                                throw new Exception("Invalid Segmented Execution Start Address");
-                            }
-                            break;
 
-                        case RecordTypes.ExtendedLinearAddress:
-                            if (dataLen == 2)
-                            {
-                                SegAdr = 0x00;
-                                for (i = 0; i < dataLen; i++)
+                                // Marks the start and end blocks only; a record spanning three blocks
+                                // would leave the middle one unmarked. The end index uses VirtAdr +
+                                // dataLen, which can mark the next block when a record ends exactly on
+                                // a boundary.
+                                this.valid[VirtAdr / this.blockSize] = true;
+                                this.valid[(VirtAdr + dataLen) / this.blockSize] = true;
+                                break;
+                            case RecordTypes.EndOfFile:
+                                sr.Close();
+                                // A file is only accepted once an EndOfFile record is seen.
+                                return;
+                            case RecordTypes.ExtendedSegmentAddress:
+                                //ASM86/EXEHEX/HEX86 Specific
+                                if (dataLen == 2)
                                 {
-                                    SegAdr = (SegAdr << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    HighAdr = 0x00;
+                                    for (i = 0; i < dataLen; i++)
+                                    {
+                                        HighAdr = (HighAdr << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    }
+
+                                    HighAdr <<= 4;
                                 }
+                                else
+                                {
+                                    throw new Exception("Invalid Extended Segmante Address");
+                                }
+                                break;
+                            case RecordTypes.StartSegmentAddress:
+                                //ASM86/EXEHEX/HEX86 Specific
+                                if (dataLen == 4)
+                                {
+                                    this.ExecutionStartAddress = 0x00;
+                                    for (i = 0; i < dataLen; i++)
+                                    {
+                                        this.ExecutionStartAddress = (this.ExecutionStartAddress << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    }
+                                }
+                                else
+                                {
+                                    throw new Exception("Invalid Segmented Execution Start Address");
+                                }
+                                break;
+
+                            case RecordTypes.ExtendedLinearAddress:
+                                if (dataLen == 2)
+                                {
+                                    SegAdr = 0x00;
+                                    for (i = 0; i < dataLen; i++)
+                                    {
+                                        SegAdr = (SegAdr << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    }
                                     
-                                SegAdr <<= 16;
-                                // Caps the linear base below 256 MB, e.g. upper word 0x1234 gives
-                                // 0x12340000, which becomes 0x02340000.
-                                SegAdr &= 0x0FFFFFFF; // max of 256MB of memory
-                            }
-                            else
-                            {
-                                throw new Exception("Invalid Extended Linear Address");
-                            }
-                            break;
-
-                        case RecordTypes.StartLinearAdress:
-                            if (dataLen == 4)
-                            {
-                                this.ExecutionStartAddress = 0x00;
-                                for (i = 0; i < dataLen; i++)
-                                {
-                                    this.ExecutionStartAddress = (this.ExecutionStartAddress << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    SegAdr <<= 16;
+                                    // Caps the linear base below 256 MB, e.g. upper word 0x1234 gives
+                                    // 0x12340000, which becomes 0x02340000.
+                                    SegAdr &= 0x0FFFFFFF; // max of 256MB of memory
                                 }
-                            }
-                            else
-                            {
-                                throw new Exception("Invalid Execution Start Address");
-                            }
-                            break;
+                                else
+                                {
+                                    throw new Exception("Invalid Extended Linear Address");
+                                }
+                                break;
 
-                        default:
-                            throw new Exception("Unknown Record at line " +
-                                lineNumber + ", record type = " +
-                                Convert.ToString(type));
+                            case RecordTypes.StartLinearAdress:
+                                if (dataLen == 4)
+                                {
+                                    this.ExecutionStartAddress = 0x00;
+                                    for (i = 0; i < dataLen; i++)
+                                    {
+                                        this.ExecutionStartAddress = (this.ExecutionStartAddress << 8) + Convert.ToByte(s.Substring(9 + (int)i * 2, 2), 16);
+                                    }
+                                }
+                                else
+                                {
+                                    throw new Exception("Invalid Execution Start Address");
+                                }
+                                break;
+
+                            default:
+                                throw new Exception("Unknown Record at line " +
+                                    lineNumber + ", record type = " +
+                                    Convert.ToString(type));
+                        }
                     }
                 }
-            }
 
-            sr.Close();
-            // Reaching the end of the stream without an EndOfFile record is treated as a truncated
-            // file.
-            throw new Exception("End of hex file not found");
+                sr.Close();
+                // Reaching the end of the stream without an EndOfFile record is treated as a truncated
+                // file.
+                throw new Exception("End of hex file not found");
+            }
         }
 
         public void ReadBinaryFile(string FileName)

@@ -11,9 +11,8 @@ namespace Quanetia.Hardware.OS
         /// </summary>
         public static bool Is64Bit()
         {
-            // This checks the pointer size of the process, not the OS, so a 32-bit process on a
-            // 64-bit OS returns false.
-            if (IntPtr.Size == 8)
+            // A 64-bit process, or a 32-bit process running under WOW64, means a 64-bit OS.
+            if (IntPtr.Size == 8 || Is32BitProcessOn64BitProcessor())
                 return true;
 
             return false;

@@ -1033,11 +1033,17 @@ namespace Quanetia.Hardware.Programming
         /// Created on the first Flash LED request and never disposed here.
         /// </summary>
         internal System.Timers.Timer timerLED = null;
+        private readonly object ledLock = new object();
         internal void timerEvent(object source, EventArgs e)
         {
             // The LED is driven by RTS: true shows red and false shows green, so toggling every
-            // 600 ms makes it flash. This runs on a timer thread.
-            device.RTS = !device.RTS;
+            // 600 ms makes it flash. This runs on a timer thread, so it toggles only while the LED
+            // is still set to flash, under the lock the fixed colours are set with.
+            lock (ledLock)
+            {
+                if (testerLED == LEDStates.Flash)
+                    device.RTS = !device.RTS;
+            }
         }
 
         private LEDStates testerLED = LEDStates.Green;
@@ -1086,8 +1092,8 @@ namespace Quanetia.Hardware.Programming
                             }
                             break;
                         // Stopping the timer before setting RTS keeps a pending toggle from
-                        // undoing the fixed colour. An Elapsed event already running on the pool
-                        // can still flip the line once.
+                        // undoing the fixed colour, and the lock keeps an Elapsed event already
+                        // running on the pool from flipping the line after it is set.
                         case LEDStates.Red:
                             {
                                 if (timerLED != null)
@@ -1095,8 +1101,11 @@ namespace Quanetia.Hardware.Programming
                                     timerLED.Stop();
                                 }
 
-                                if (device != null)
-                                    device.RTS = true;
+                                lock (ledLock)
+                                {
+                                    if (device != null)
+                                        device.RTS = true;
+                                }
                             }
                             break;
                         case LEDStates.Green:
@@ -1106,8 +1115,11 @@ namespace Quanetia.Hardware.Programming
                                     timerLED.Stop();
                                 }
 
-                                if (device != null)
-                                    device.RTS = false;
+                                lock (ledLock)
+                                {
+                                    if (device != null)
+                                        device.RTS = false;
+                                }
                             }
                             break;
                     }

@@ -233,9 +233,9 @@ namespace Quanetia.Hardware.Programming
                                     }
 
                                     // retry reaches 4 only when all four attempts for this block
-                                    // failed; fail counts failures over the whole image, so 20 in
-                                    // total also stops the write.
-                                    if (retry == 4 || fail == 20)
+                                    // failed; fail counts failures over the whole image, so 20 or
+                                    // more in total also stops the write.
+                                    if (retry == 4 || fail >= 20)
                                     {
                                         success = false;
                                         this.ReportError("Flash failed with Too many retry's");
@@ -388,8 +388,9 @@ namespace Quanetia.Hardware.Programming
                         }
                         else
                         {
+                            // Only a timed-out verbose run gets here: a failure, reported as zero.
                             this.ReportProgress(100, "Complete");
-                            this.ReportComplete(blockCount);
+                            this.ReportComplete(0);
                         }
 
 
@@ -405,9 +406,12 @@ namespace Quanetia.Hardware.Programming
                         return false;
                     }
 
-                    // ReportComplete can be called more than once on the success path, once inside
-                    // the branches above and again here.
-                    this.ReportComplete(blockCount);
+                    // ReportComplete is called again here on the success path only; a failed test
+                    // has already reported zero.
+                    if (success)
+                    {
+                        this.ReportComplete(blockCount);
+                    }
 
                 }
                 else
@@ -497,7 +501,7 @@ namespace Quanetia.Hardware.Programming
                                     
                                     // Same rule as the production test: four failed attempts on
                                     // one block or 20 failures in total.
-                                    if (retry == 4 || fail == 20)
+                                    if (retry == 4 || fail >= 20)
                                     {
                                         success = false;
                                         this.ReportError("Write to FLASH failed with Too many retry's");

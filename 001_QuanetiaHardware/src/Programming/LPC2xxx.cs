@@ -168,8 +168,8 @@ namespace Quanetia.Hardware.Programming
         }
 
         /// <summary>
-        /// Sends a command and scans reply lines until one contains expectedResponse. A null or
-        /// empty expected reply returns true right after sending.
+        /// Sends a command and scans reply lines until one is expectedResponse, line ending aside.
+        /// A null or empty expected reply returns true right after sending.
         /// </summary>
         internal bool Command(string commandString, string expectedResponse, int timeoutMilliseconds, out string response)
         {
@@ -225,7 +225,9 @@ namespace Quanetia.Hardware.Programming
                     {
                         now = DateTime.Now;
                     }
-                    else if (response.Contains(expectedResponse))
+                    // The whole line must match: an error code such as "10", or the offset line
+                    // after a failed blank check, also contains "0".
+                    else if (response.Trim() == expectedResponse)
                     {
                         if (oldTimeout != -1)
                         {
@@ -934,7 +936,7 @@ namespace Quanetia.Hardware.Programming
         }
 
         /// <summary>
-        /// Address is an offset from the RAM start. An unknown part still returns OK without
+        /// Address is an offset from the RAM start. An unknown part returns InvalidDevice without
         /// writing anything.
         /// </summary>
         public WriteErrorCodes WriteRAMData(byte[] data, uint startpos, uint length, uint address)
@@ -980,8 +982,9 @@ namespace Quanetia.Hardware.Programming
                     LastError = "Checksum = " + crc.ToString();
                     return WriteErrorCodes.NotAcceptingWriteData;
                 } 
+                return WriteErrorCodes.OK;
             }
-            return WriteErrorCodes.OK;
+            return WriteErrorCodes.InvalidDevice;
         }
 
         /// <summary>

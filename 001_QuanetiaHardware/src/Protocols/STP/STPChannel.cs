@@ -302,6 +302,17 @@ namespace Quanetia.Hardware.Protocols.STP
             return status;
         }
 
+        /// <summary>
+        /// The oldest received frame, left in the queue; null when the queue is empty.
+        /// </summary>
+        public STPFrame PeekRxQueue()
+        {
+            lock ( rxCriticalSection )
+            {
+                return ( m_rxQueue.Count > 0 ) ? m_rxQueue[0] : null;
+            }
+        }
+
         public bool ClearTxQueue()
         {
             lock ( txCriticalSection )
@@ -496,8 +507,13 @@ namespace Quanetia.Hardware.Protocols.STP
             m_ExpectReply = true;
 
             // Resets the event before sending, so that a signal left by frames received earlier
-            // is not taken as this request's reply.
+            // is not taken as this request's reply. Control frames still queued are replies that
+            // came after their request timed out, so they are dropped; data frames stay.
             this.ReceiveEvent.Reset();
+            lock ( rxCriticalSection )
+            {
+                m_rxQueue.RemoveAll( frame => frame.Control );
+            }
 
             // Send & Receive reply
 

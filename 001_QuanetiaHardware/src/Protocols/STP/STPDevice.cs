@@ -110,9 +110,11 @@ namespace Quanetia.Hardware.Protocols.STP
             // Every slot up to MaxComponentID gets a channel object. The loops in RestartThread
             // and Close depend on no slot being null, and slot 0 serves as the management channel.
             m_Channels = new STPChannel[(int)STPComponentID.MaxComponentID];
+            m_ManChannels = new STPManagementChannelHolder[(int)STPComponentID.MaxComponentID];
             for (int i=0; i < (int)STPComponentID.MaxComponentID; i++)
             {
                 m_Channels[i] = new STPChannel(this, i, true);
+                m_ManChannels[i] = new STPManagementChannelHolder();
             }
 
             // All handles are manual-reset. Each waiter must Reset them itself, which is why the
@@ -558,11 +560,11 @@ namespace Quanetia.Hardware.Protocols.STP
                                             // V2 and case where we may have more data..
                                             checksum = 0;
                                             // The sum covers bytes 0 to pktlen + 1, reduced modulo
-                                            // 0xFF and not 0x100. The check byte is its two's
-                                            // complement in 8 bits. A sum of 0x10 gives cc = 0xF0.
+                                            // 0x100. The check byte is its two's complement in 8
+                                            // bits. A sum of 0x10 gives cc = 0xF0.
                                             for (p = 0; p < (pktlen + 2); p++)
                                             {
-                                                checksum = (checksum + buffer[p]) % (0xFF);
+                                                checksum = (checksum + buffer[p]) % (0x100);
                                             }
                                             cc = (~checksum + 1) & (0xFF);
 
@@ -635,9 +637,10 @@ namespace Quanetia.Hardware.Protocols.STP
                                             }
                                         }
                                         // This undoes the version 2 decrement, so the shift
-                                        // removes the whole frame including its checksum. The
-                                        // pktlen++ runs in version 1 as well.
-                                        pktlen++;
+                                        // removes the whole frame including its checksum. A
+                                        // version 1 frame has no checksum and was not decremented.
+                                        if (device.Version == STPVersion.Version2)
+                                            pktlen++;
                                         Buffer.BlockCopy(buffer, pktlen + secondPacketLen, buffer, 0, datalen - (pktlen + secondPacketLen));
                                         datalen -= (pktlen + secondPacketLen);
                                         Array.Clear(buffer, datalen, bufferlen - datalen);
@@ -678,10 +681,8 @@ namespace Quanetia.Hardware.Protocols.STP
 
                                         byte[] bframe = frame.RawData;
                                         byte rawlen = frame.FrameSize;
-                                        // The result of SendRawData is ignored. SentEvent is set
-                                        // even when the write failed.
-                                        device.SendRawData(bframe, rawlen);
-                                        if (channel.SentEvent != null)
+                                        // SentEvent is set only when the write succeeded.
+                                        if (device.SendRawData(bframe, rawlen) == STPError.OK && channel.SentEvent != null)
                                         {
                                             channel.SentEvent.Set();
                                         }
@@ -705,8 +706,9 @@ namespace Quanetia.Hardware.Protocols.STP
                             // With the interval at 2000, that is after about 2 s of silence.
                             if (device.m_LastHeartBeatTime > device.m_HeartBeatInterval)
                             {
-                                device.SendStp(device.ManagementChannel, new byte[] { 0x05, 0x07 });
-                                device.m_HeartBeatSent++;
+                                // Only a heartbeat that was sent awaits a reply to swallow.
+                                if (device.SendStp(device.ManagementChannel, new byte[] { 0x05, 0x07 }) == STPError.OK)
+                                    device.m_HeartBeatSent++;
                                 device.m_LastHeartBeatTime = 0;
                                 device.m_HeartBeatRetryCount++;
                                 // After more than 3 heartbeats with no data in between, the thread
@@ -728,12 +730,12 @@ namespace Quanetia.Hardware.Protocols.STP
                             {
                                 retval = 0;
                                 // This polls the FTDI queue in case the RXCHAR event notification
-                                // was missed. Setting eventresult here only changes a local value;
-                                // the bytes are read on a later pass.
+                                // was missed, and signals the receive event so the bytes are read
+                                // on the next pass.
                                 device.m_FTDI.GetRxBytesAvailable(ref retval);
                                 if (retval > 0)
                                 {
-                                    eventresult = EVENT_RX_DATA;
+                                    device.hRecDataEvent.Set();
                                 }
                             }
                         }
@@ -792,9 +794,18 @@ namespace Quanetia.Hardware.Protocols.STP
             switch (device.m_deviceType)
             {
                 case STPDeviceType.USB:
-                    // This reopens using SerialNumber, while Open uses m_SerialNumber and can open
-                    // by location. The two can differ.
-                    ftstatus = device.m_FTDI.OpenBySerialNumber(device.SerialNumber);
+                    // This reopens the way Open did, from m_SerialNumber: by location for an "AVG"
+                    // serial, otherwise by serial number.
+                    if (device.m_SerialNumber.StartsWith("AVG"))
+                    {
+                        uint sl = 0;
+                        uint.TryParse(device.m_SerialNumber.Remove(0, 3).Trim(), out sl);
+                        ftstatus = device.m_FTDI.OpenByLocation(sl);
+                    }
+                    else
+                    {
+                        ftstatus = device.m_FTDI.OpenBySerialNumber(device.m_SerialNumber);
+                    }
                     if (ftstatus == FTDI.FT_STATUS.FT_OK)
                     {
                         ftstatus = device.m_FTDI.ResetDevice();
@@ -804,6 +815,20 @@ namespace Quanetia.Hardware.Protocols.STP
                         // This gives the device time to settle after reset and configuration
                         // before traffic starts. Open waits for the same 300 ms.
                         Thread.Sleep(300);
+                        // The new handle needs the receive notification again, and a worker that
+                        // exited on a comm error is started again.
+                        device.m_FTDI.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, device.hRecDataEvent);
+                        if (device.m_bThreadRunning == false)
+                        {
+                            device.m_bQuitWorkerThread = false;
+                            device.m_WorkerThread = new Thread(new ParameterizedThreadStart(WorkerThread));
+                            device.m_WorkerThread.Name = "Worker Thread";
+                            device.m_WorkerThread.Start(device);
+                            while (device.m_bThreadRunning == false)
+                            {
+                                Thread.Sleep(10);
+                            }
+                        }
                     }
                     break;
                 case STPDeviceType.RS232:
@@ -824,26 +849,31 @@ namespace Quanetia.Hardware.Protocols.STP
                 // otherwise all channnels are deleted, now we need to open the ones that are active.
                 for (int i = 0; i < (int)STPComponentID.MaxComponentID; i++)
                 {
-                    if (device.m_Channels[i] != null)
+                    if (i != MANAGEMENT_CHANNEL_ID && device.m_Channels[i].Active)
                     {
-                        // restart all channels that have been created, even ones that have been orphaned..
+                        // restart the channels that have been created; the management channel is
+                        // not one of them. The event is reset so that only this reply ends the wait.
                         device.ManagementChannel.ClearRxQueue();
+                        device.ManagementChannelEvent.Reset();
                         device.SendStp(device.ManagementChannel, new byte[] { 0x03, (byte)i });
                         bool bFailed = false;
                         if (device.ManagementChannelEvent.WaitOne(device.ChannelCreateTimeout))
                         {
                             byte[] chanrxbuffer = new byte[2];
-                            device.RecvStp(device.ManagementChannel, ref chanrxbuffer);
-                            if (chanrxbuffer != null)
+                            bFailed = (device.RecvStp(device.ManagementChannel, ref chanrxbuffer) != STPError.OK);
+                            if (chanrxbuffer != null && !bFailed)
                             {
                                 // RecvStp gives the whole frame, so the payload starts at byte 3.
-                                // A reply whose first payload byte is 1 means success. The channel
-                                // ID is still taken from the next byte when the request failed.
+                                // A reply whose first payload byte is 1 means success, and only
+                                // then is the channel ID taken from the next byte.
                                 if (chanrxbuffer[3] != 1)
                                 {
                                     bFailed = true;
                                 }
-                                device.m_Channels[i].ID = (STPComponentID)chanrxbuffer[4];
+                                else
+                                {
+                                    device.m_Channels[i].ID = (STPComponentID)chanrxbuffer[4];
+                                }
                             }
                             device.ManagementChannelEvent.Reset();
                         }
@@ -1018,6 +1048,8 @@ namespace Quanetia.Hardware.Protocols.STP
 
             if (trial == STPVersion.Unknown)
             {
+                // The handle is closed and the worker stopped, so a retry starts afresh.
+                Close();
                 m_deviceStatus = STPDeviceStatus.Offline;
                 return STPError.CouldNotConnect;
             }
@@ -1150,14 +1182,17 @@ namespace Quanetia.Hardware.Protocols.STP
             if (ManagementChannelEvent.WaitOne(ChannelCreateTimeout))
             {
                 byte[] chanrxbuffer = new byte[2];
-                RecvStp(ManagementChannel, ref chanrxbuffer);
                 // RecvStp gives the whole frame, so the payload starts at byte 3. Its first byte
-                // is 1 on success, and the next carries the channel ID the unit assigned.
-                if (chanrxbuffer[3] != 1)
+                // is 1 on success, and only then does the next carry the channel ID the unit
+                // assigned.
+                if (RecvStp(ManagementChannel, ref chanrxbuffer) != STPError.OK || chanrxbuffer[3] != 1)
                 {
                     bFailed = true;
                 }
-                m_Channels[(int)channelID].ID = (STPComponentID)chanrxbuffer[4];
+                else
+                {
+                    m_Channels[(int)channelID].ID = (STPComponentID)chanrxbuffer[4];
+                }
             }
             else
             {
@@ -1388,17 +1423,18 @@ namespace Quanetia.Hardware.Protocols.STP
                 return STPError.InvalidChannel;
             }
 
-            STPFrame frame=null;
-            if (channel.GetFromRxQueue(out frame) == false)
+            STPFrame frame = channel.PeekRxQueue();
+            if (frame == null)
             {
                 return STPError.NoData;
             }
             // datalength is the caller's buffer size going in and the payload size coming out. Too
-            // small a buffer leaves the frame already taken off the queue.
+            // small a buffer leaves the frame in the queue for a later call.
             if (datalength < frame.DataSize)
             {
                 return STPError.BufferToSmall;
             }
+            channel.GetFromRxQueue(out frame);
             datalength = frame.DataSize;
             frame.Data.CopyTo(data, 0);
             return STPError.OK;
@@ -1617,7 +1653,6 @@ namespace Quanetia.Hardware.Protocols.STP
                 STPManagementFrameBuilder ftag;
                 lock (ManagementCriticalList)
                 {
-                    // This needs m_ManChannels to have been filled; it is null by default.
                     foreach (STPManagementChannel channel in m_ManChannels[(int)mfb.ChannelID].Channels)
                     {
                         ftag = new STPManagementFrameBuilder();

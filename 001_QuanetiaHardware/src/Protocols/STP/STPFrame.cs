@@ -174,13 +174,13 @@ namespace Quanetia.Hardware.Protocols.STP
 		{
 			if ( m_checksumLength == 1 )
 			{
-				// Sums header and data modulo 255, then stores the two's complement in the byte
+				// Sums header and data modulo 256, then stores the two's complement in the byte
 				// after the data. For example, a sum of 5 stores 0xFB.
 				int checksum = 0;
 
 				for ( int index = 0;  index < m_headerLength + m_dataLength;  index++ )
 				{
-					checksum = ( checksum + m_Data[index] ) % 255;
+					checksum = ( checksum + m_Data[index] ) % 256;
 				}
 
 				// Negating makes the sum of the checksummed bytes plus the checksum come to 0

@@ -171,9 +171,9 @@ namespace Quanetia.Hardware.Protocols.STP
             management_data[12] = arraylength;
 
             // Skipping the copy when the length is zero lets a null array be passed for an empty
-            // value.
+            // value. Only arraylength bytes are copied.
             if (arraylength > 0)
-                array.CopyTo(management_data, 13);
+                Array.Copy(array, 0, management_data, 13, arraylength);
 
             // Total length is 13 plus the array length. For example, 5 bytes give 18.
             management_data_length = arraylength;
@@ -202,9 +202,12 @@ namespace Quanetia.Hardware.Protocols.STP
         }
 
         #region Strong-Typed Get Accessors
+        /// <summary>
+        /// The getters read the value where the setters put it: little-endian from byte 12.
+        /// </summary>
         public bool GetBool()
         {
-            if (management_data[15] == 0)
+            if (management_data[12] == 0)
                 return false;
             else
                 return true;
@@ -212,14 +215,14 @@ namespace Quanetia.Hardware.Protocols.STP
 
         public byte GetU8()
         {
-            return management_data[15];
+            return management_data[12];
         }
 
         public ushort GetU16()
         {
             ushort tmp = 0;
-            tmp = (ushort)(((ushort)management_data[14]) << 8);
-            tmp |= (ushort)management_data[15];
+            tmp = (ushort)(((ushort)management_data[13]) << 8);
+            tmp |= (ushort)management_data[12];
 
             return (ushort)tmp;
         }
@@ -227,10 +230,10 @@ namespace Quanetia.Hardware.Protocols.STP
         public uint GetU32()
         {
             uint tmp = 0;
-            tmp = (((uint)management_data[12]) << 24);
-            tmp |= (((uint)management_data[13]) << 16);
-            tmp |= (((uint)management_data[14]) << 8);
-            tmp |= ((uint)management_data[15]);
+            tmp = (((uint)management_data[15]) << 24);
+            tmp |= (((uint)management_data[14]) << 16);
+            tmp |= (((uint)management_data[13]) << 8);
+            tmp |= ((uint)management_data[12]);
 
             return tmp;
         }

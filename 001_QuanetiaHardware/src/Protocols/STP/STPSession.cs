@@ -85,8 +85,13 @@ namespace Quanetia.Hardware.Protocols.STP
             {
                 if (info.Description == "Quanetia Vehicle Gateway")
                 {
+                    // The COM port is a property of each listed device, so it is read through a
+                    // handle opened on that device, apart from the session's own.
                     string comport;
-                    status = ftdi.GetCOMPort(out comport);
+                    FTDI port = new FTDI();
+                    port.OpenBySerialNumber(info.SerialNumber);
+                    status = port.GetCOMPort(out comport);
+                    port.Close();
 
                     // FT_OTHER_ERROR is accepted along with FT_OK, so a unit with no COM port
                     // reports an empty name and is not dropped.
@@ -125,6 +130,9 @@ namespace Quanetia.Hardware.Protocols.STP
         /// </summary>
         public STPError ConnectFirstDevice(STPDeviceType deviceType)
         {
+            // A device still connected is closed first, so its connection is not left open.
+            if (m_Device != null)
+                m_Device.Close();
             m_Device = null;
 
             if (!ftdi.IsHardwareDriverLoaded)

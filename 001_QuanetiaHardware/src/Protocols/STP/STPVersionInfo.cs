@@ -116,7 +116,7 @@ namespace Quanetia.Hardware.Protocols.STP
             {
                 return STPError.InvalidChannel;
             }
-            else if (rxdata.Length < 8)
+            else if (rxdata.Length < 7)
             {
                 return STPError.BufferToSmall;
             }
@@ -154,9 +154,10 @@ namespace Quanetia.Hardware.Protocols.STP
             }
 
             m_FirmwareVariantName = "";
-            // The loop stops at rxdata[2] + 2, so with length 5 it reads bytes 3 to 6 and the last
-            // payload byte is never read.
-            for (int i = 3; i < (rxdata[2] + 2); i++)
+            // The payload starts at byte 3. A Version2 length counts the checksum after it, so
+            // with length 5 bytes 3 to 6 are read; a Version1 length of 5 reads bytes 3 to 7.
+            int end = rxdata[2] + (((rxdata[0] & 0x7F) == (byte)STPVersion.Version1) ? 3 : 2);
+            for (int i = 3; i < end; i++)
             {
                 // Zero bytes are skipped rather than ending the string, so padding anywhere is
                 // dropped.

@@ -162,10 +162,9 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
             if (this.Active)
                 return STPError.AlreadyConnected;
 
-             // Setting 29 is addressed with the interface number minus one. After the Version2
-             // increment that is the zero-based channel again; on Version1 with interface 0 the
-             // unsigned cast gives 0xFFFFFFFF.
-             STPConfigStatus error = m_Channel.SetBool(true, 29, (UInt32)m_Interface - 1);
+             // Setting 29 is addressed with the zero-based channel: the interface number minus
+             // one after the increment other versions get, the interface itself on Version1.
+             STPConfigStatus error = m_Channel.SetBool(true, 29, (m_Device.Version == STPVersion.Version1) ? m_Interface : (UInt32)m_Interface - 1);
             if (error != STPConfigStatus.OK)
                 return STPError.InvalidSetting;
 
@@ -209,7 +208,9 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
             //---------------------------------------------------------
             byte[] STP_send_buffer = new byte[256];
             // The buffer holds 256 bytes and each message takes 16, after a 1-byte service code.
-            // Fifteen messages fill 241 bytes, and the byte index wraps past 255.
+            // Fifteen messages fill 241 bytes; more do not fit in one frame.
+            if (messages.Length > 15)
+                return STPError.TooMuchData;
             byte send_index = 0;
 
             // STP-Service = SEND_DATA_SIGNAL_TYPE
@@ -390,12 +391,11 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
         {
             // Convert timeout in ms to ticks
             long ticks;
-            // The tick budget is computed but never passed on. RecvData always gets the
-            // millisecond timeout itself, so each retry can wait the full time again.
+            // CAN_TIMEOUT selects the device default. Each retry below waits only for what is
+            // left of the budget.
             if (timeout == CAN_TIMEOUT)
-                ticks = m_Timeout * MS_TO_TICKS;
-            else
-                ticks = timeout * MS_TO_TICKS;
+                timeout = m_Timeout;
+            ticks = timeout * MS_TO_TICKS;
 
             byte[] recv_buff = new byte[64];    // Used to store the answer from the serial driver
             byte canchannel_in = 0;                  // Channel where the message was sent in.
@@ -411,10 +411,10 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
                     int len = 0;
 
                     long start = DateTime.Now.Ticks;
-                    STPError error = m_Channel.RecvData(ref recv_buff, num, ref len, timeout);
+                    STPError error = m_Channel.RecvData(ref recv_buff, num, ref len, (int)(ticks / MS_TO_TICKS));
 
                     if (ticks > 0) // Reduce the timeout by the needed time....
-                        ticks -= (int)DateTime.Now.Ticks - start;
+                        ticks -= DateTime.Now.Ticks - start;
 
                     if (error != STPError.OK)
                         return error;
@@ -461,22 +461,23 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
                     int num = recv_buff.Length;
                     int len = 0;
 
-                    int start = (int)DateTime.Now.Ticks;
+                    long start = DateTime.Now.Ticks;
                     STPError error = STPError.OK;
                     if (m_Channel == null)
                         break;
 
                     error = m_Channel.RecvData(ref recv_buff, num, ref len, timeout);
-                    // A reply starting with 0x82 ends reading and returns OK, leaving the out
-                    // values untouched.
-                    if (recv_buff[0] == 0x82)
-                        break;
 
                     if (timeout > 0) // Reduce the timeout by the needed time....
-                        timeout -= (int)DateTime.Now.Ticks - start;
+                        timeout -= (int)((DateTime.Now.Ticks - start) / MS_TO_TICKS);
 
                     if (error != STPError.OK)
                         return error;
+
+                    // A control frame (0x82) is a configuration reply, not a CAN message, so it is
+                    // skipped and reading goes on.
+                    if (recv_buff[0] == 0x82)
+                        continue;
 
                     //---------------------------------------------
                     // Build the return
@@ -491,11 +492,12 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
                     // First received timestamp after resetting the timestamp counter will be taken as a zero value.
                     if (bResetTimeStamp != false)
                     {
-                        m_dwTimeStampOffset = (UInt32)DateTime.Now.Ticks;
+                        m_dwTimeStampOffset = (UInt32)(DateTime.Now.Ticks / MS_TO_TICKS);
                         bResetTimeStamp = false;
                     }
 
-                    timestamp = ((UInt32)DateTime.Now.Ticks) - m_dwTimeStampOffset;
+                    // The host clock in milliseconds, the unit Version1 frames carry.
+                    timestamp = ((UInt32)(DateTime.Now.Ticks / MS_TO_TICKS)) - m_dwTimeStampOffset;
 
                     // Copy bytes to CAN message
                     System.Buffer.BlockCopy(recv_buff, 7, data, 0, 8);

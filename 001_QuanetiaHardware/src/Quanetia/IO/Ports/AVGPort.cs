@@ -69,13 +69,20 @@ namespace Quanetia.IO.Ports
         }
 
         /// <summary>
-        /// Changing this while a port is open leaves the other transport open, and later calls no
-        /// longer reach it.
+        /// Changing this while a port is open closes that port first, so it is not left holding
+        /// the device.
         /// </summary>
         public ConnectionTypes ConnectionType
         {
             get { return connectionType; }
-            set { connectionType = value; }
+            set
+            {
+                if (open && (value != connectionType))
+                {
+                    Close();
+                }
+                connectionType = value;
+            }
         }
 
         public bool IsOpen

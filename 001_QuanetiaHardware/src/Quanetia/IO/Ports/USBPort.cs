@@ -269,7 +269,8 @@ namespace Quanetia.IO.Ports
 		{
 			ReadTimeout = 2000;
 
-			m_hPort = INVALID_HANDLE;
+			// A handle still open is closed first rather than lost.
+			Close();
 
 			if(description.Length > 0)
 			{
@@ -309,7 +310,7 @@ namespace Quanetia.IO.Ports
 		{
 			ReadTimeout = 2000;
 
-			m_hPort = INVALID_HANDLE;
+			Close();
 
 			if(SerialNumber.Length > 0)
 			{
@@ -434,12 +435,13 @@ namespace Quanetia.IO.Ports
 			int size					= Marshal.SizeOf(ftData);
 			IntPtr pData				= Marshal.AllocHGlobal(size);
 
+			FT_STATUS status;
 			try
 			{
 				// fDeleteOld is true while pData is fresh AllocHGlobal memory, so the old contents
 				// are released as if they were a structure.
 				Marshal.StructureToPtr(ftData, pData, true);
-				FT_EE_Program(m_hPort, pData);
+				status = FT_EE_Program(m_hPort, pData);
 			}
 			finally
 			{
@@ -450,6 +452,11 @@ namespace Quanetia.IO.Ports
 			Marshal.FreeHGlobal(pManufacturerId);
 			Marshal.FreeHGlobal(pManufacturer);
 			Marshal.FreeHGlobal(pDescription);
+
+			if(status != FT_STATUS.FT_OK)
+			{
+				throw new Exception("Could not program FTDI device");
+			}
 		}
 
 		/// <summary>
@@ -457,7 +464,10 @@ namespace Quanetia.IO.Ports
 		/// </summary>
 		public void FactoryResetEEPROM()
 		{
-			FT_EE_Program(m_hPort, IntPtr.Zero);
+			if(FT_EE_Program(m_hPort, IntPtr.Zero) != FT_STATUS.FT_OK)
+			{
+				throw new Exception("Could not program FTDI device");
+			}
 		}
 
 		/// <summary>
@@ -694,9 +704,9 @@ namespace Quanetia.IO.Ports
 				status = FT_ListDevices(index, buffer, FT_LIST_BY_INDEX | FT_OPEN_BY_DESCRIPTION);
 				if(status == FT_STATUS.FT_OK)
 				{
-					// The 64-byte buffer is reused across indices, and the text is cut at trailing
-					// NULs. An empty string is listed as "Unknown".
-					string name = System.Text.Encoding.ASCII.GetString(buffer, 0, 64).TrimEnd('\0');
+					// The 64-byte buffer is reused across indices, so the text is cut at its first
+					// NUL. An empty string is listed as "Unknown".
+					string name = System.Text.Encoding.ASCII.GetString(buffer, 0, 64).Split('\0')[0];
 					if(name.Length == 0)
 						name = "Unknown";
 
@@ -729,7 +739,7 @@ namespace Quanetia.IO.Ports
 				status = FT_ListDevices(index, buffer, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
 				if(status == FT_STATUS.FT_OK)
 				{
-					string name = System.Text.Encoding.ASCII.GetString(buffer, 0, 64).TrimEnd('\0');
+					string name = System.Text.Encoding.ASCII.GetString(buffer, 0, 64).Split('\0')[0];
 					if(name.Length == 0)
 						name = "Unknown";
 
