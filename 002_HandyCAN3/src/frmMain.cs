@@ -62,9 +62,11 @@ namespace HandyCAN3
                 PortComboBox.Items.Add(str);
             }
             PortComboBox.SelectedText = "COM1";
-            // Selects the first port in sorted order; this throws if no serial ports are present,
-            // because index 0 is then out of range.
-            PortComboBox.SelectedIndex = 0;
+            // Selects the first port in sorted order, when the machine has one.
+            if (PortComboBox.Items.Count > 0)
+            {
+                PortComboBox.SelectedIndex = 0;
+            }
 
             HideInfoBox();
 
@@ -157,19 +159,18 @@ namespace HandyCAN3
                         Quanetia.Hardware.FirmwareLoader.HandyCAN3 fw = new Quanetia.Hardware.FirmwareLoader.HandyCAN3();
                         if (hc3.Flash(openFileDialog1.FileName, fw))
                         {
-                            hc3.Close();
                             HideInfoBox();
                         }
                         else
                         {
-                            hc3.Close();
                             ShowInfoBox(connErr, Color.Red);
                             UpdateStatus("Error : Failed to update");
                         }
                         // The bootloader is left and the device reset on both the success and
-                        // failure paths, after the port has been closed.
+                        // failure paths, before the port is closed.
                         hc3.ExitBootloader();
                         hc3.HardwareReset();
+                        hc3.Close();
                     }
                     else
                     {
@@ -263,10 +264,11 @@ namespace HandyCAN3
                 EnableButtons(false);
                 UpdateStatus("Preparing to update ...");
 
+                // The length is cleared first, so a failed open sends nothing rather than the
+                // previous file's length.
+                cantrakStreamLength = 0;
                 try
                 {
-                    // cantrakStreamLength keeps its value from the previous run, so a failed open
-                    // here can leave an old nonzero length in place.
                     if ((cantrakStream = openFileDialog1.OpenFile()) != null)
                     {
                         // Convert.ToInt32 throws OverflowException for files over 2 GB; the catch
@@ -279,54 +281,73 @@ namespace HandyCAN3
                     UpdateStatus("Error : Could not read file.");
                 }
 
-                if (cantrakStreamLength != 0)
+                try
                 {
-                    byte[] cantrakBuffer;
-                    cantrakBuffer = new byte[cantrakStreamLength];
-                    ShowInfoBox("Waiting for CANTrak" + Environment.NewLine +
-                                                        "Connection");
-
-                    if (!RS232Connected)
+                    if (cantrakStreamLength != 0)
                     {
-                        // Turn off constant read
-                        OpenSerialPort(PortComboBox.Text, 57600, false, 200, 128);
-                        if (RS232Connected)
-                        {
-                            ShowInfoBox("Loading CANTrak" + Environment.NewLine +
-                                                            "Please Wait");
-                            cantrakStream.Read(cantrakBuffer, 0, cantrakStreamLength);
-                            // Files of 1000 bytes or less are read, but nothing is sent and no
-                            // error is shown.
-                            if (cantrakStreamLength > 1000)
-                            {
-                                // The display only answers its boot menu after the user puts it
-                                // into boot mode by hand, so this modal prompt gates the
-                                // handshake.
-                                MessageBox.Show("Press the 2 LEFT buttons on the CANTRAK to enter BOOT MODE then press OK");
+                        byte[] cantrakBuffer;
+                        cantrakBuffer = new byte[cantrakStreamLength];
+                        ShowInfoBox("Waiting for CANTrak" + Environment.NewLine +
+                                                            "Connection");
 
-                                System.Threading.Thread.Sleep(10);  // added to give Device time to connect
-                                // A bare line ending asks the boot monitor to print its menu,
-                                // which is then scanned for the download option.
-                                serial.Write("\r\n");
-                                // Waits up to 1 s per line for the menu. Its last line is used as
-                                // the stop marker so the wait ends as soon as the whole menu has
-                                // arrived.
-                                string myString = GetResponse(1000, "EEPROM Utilities");
-                                if (myString.Contains("2 - Download Application"))
+                        if (!RS232Connected)
+                        {
+                            // Turn off constant read
+                            OpenSerialPort(PortComboBox.Text, 57600, false, 200, 128);
+                            if (RS232Connected)
+                            {
+                                ShowInfoBox("Loading CANTrak" + Environment.NewLine +
+                                                                "Please Wait");
+                                cantrakStream.Read(cantrakBuffer, 0, cantrakStreamLength);
+                                // Files of 1000 bytes or less are read, but nothing is sent and no
+                                // error is shown.
+                                if (cantrakStreamLength > 1000)
                                 {
-                                    UpdateStatus("Erasing ...");
-                                    serial.Write("2");
-                                    // Erasing can take several seconds, so the wait for the ready
-                                    // prompt is longer than the wait for the menu.
-                                    myString = GetResponse(5000, "Send File Now");
-                                    if (myString.Contains("Timed out"))
-                                        MessageBox.Show("ERROR");
-                                    else if (myString.Contains("Send File Now"))
+                                    // The display only answers its boot menu after the user puts it
+                                    // into boot mode by hand, so this modal prompt gates the
+                                    // handshake.
+                                    MessageBox.Show("Press the 2 LEFT buttons on the CANTRAK to enter BOOT MODE then press OK");
+
+                                    System.Threading.Thread.Sleep(10);  // added to give Device time to connect
+                                    // A bare line ending asks the boot monitor to print its menu,
+                                    // which is then scanned for the download option.
+                                    serial.Write("\r\n");
+                                    // Waits up to 1 s per line for the menu. Its last line is used as
+                                    // the stop marker so the wait ends as soon as the whole menu has
+                                    // arrived.
+                                    string myString = GetResponse(1000, "EEPROM Utilities");
+                                    if (myString.Contains("2 - Download Application"))
+                                    {
+                                        UpdateStatus("Erasing ...");
+                                        serial.Write("2");
+                                        // Erasing can take several seconds, so the wait for the ready
+                                        // prompt is longer than the wait for the menu.
+                                        myString = GetResponse(5000, "Send File Now");
+                                        if (myString.Contains("Timed out"))
+                                            MessageBox.Show("ERROR");
+                                        else if (myString.Contains("Send File Now"))
+                                        {
+                                            UpdateStatus("Updating ...");
+                                            // The XModem transfer reads acknowledgements through the
+                                            // same port, so a 500 ms per-read timeout is set before it
+                                            // starts.
+                                            serial.ReadTimeout = 500;
+                                            Quanetia.Hardware.Protocols.XModem xm = new Quanetia.Hardware.Protocols.XModem(serial);
+                                            xm.OnProgress += new Quanetia.Hardware.Data.ProgressEventHandler(xm_OnProgress);
+                                            xm.Transmit(cantrakBuffer, cantrakStreamLength);
+                                            xm.OnProgress -= new Quanetia.Hardware.Data.ProgressEventHandler(xm_OnProgress);
+
+                                            UpdateStatus("Complete ... OK");
+                                            HideInfoBox();
+                                        }
+                                        else
+                                        {
+                                            ShowInfoBox("LOAD ERROR", Color.Red);
+                                        }
+                                    }
+                                    else if (myString.Contains("Timed out"))
                                     {
                                         UpdateStatus("Updating ...");
-                                        // The XModem transfer reads acknowledgements through the
-                                        // same port, so a 500 ms per-read timeout is set before it
-                                        // starts.
                                         serial.ReadTimeout = 500;
                                         Quanetia.Hardware.Protocols.XModem xm = new Quanetia.Hardware.Protocols.XModem(serial);
                                         xm.OnProgress += new Quanetia.Hardware.Data.ProgressEventHandler(xm_OnProgress);
@@ -338,34 +359,28 @@ namespace HandyCAN3
                                     }
                                     else
                                     {
-                                        ShowInfoBox("LOAD ERROR", Color.Red);
+                                        ShowInfoBox(connErr, Color.Red);
                                     }
                                 }
-                                else if (myString.Contains("Timed out"))
-                                {
-                                    UpdateStatus("Updating ...");
-                                    serial.ReadTimeout = 500;
-                                    Quanetia.Hardware.Protocols.XModem xm = new Quanetia.Hardware.Protocols.XModem(serial);
-                                    xm.OnProgress += new Quanetia.Hardware.Data.ProgressEventHandler(xm_OnProgress);
-                                    xm.Transmit(cantrakBuffer, cantrakStreamLength);
-                                    xm.OnProgress -= new Quanetia.Hardware.Data.ProgressEventHandler(xm_OnProgress);
-
-                                    UpdateStatus("Complete ... OK");
-                                    HideInfoBox();
-                                }
-                                else
-                                {
-                                    ShowInfoBox(connErr, Color.Red);
-                                }
                             }
-                        }
-                        else
-                        {
-                            ShowInfoBox(connErr, Color.Red);
+                            else
+                            {
+                                ShowInfoBox(connErr, Color.Red);
+                            }
                         }
                     }
                 }
-                EnableButtons(true);
+                finally
+                {
+                    // A failed write or transfer still closes the file and the port and gives the
+                    // buttons back.
+                    if (cantrakStream != null)
+                    {
+                        cantrakStream.Close();
+                    }
+                    CloseSerialport();
+                    EnableButtons(true);
+                }
             }
             else
             {
@@ -450,7 +465,8 @@ namespace HandyCAN3
             reportTitleStr = reportTitleStr.Replace('Z', '.');
             reportTitleStr += "html";
 
-            //Open report file
+            //Open report file, in a report folder made if it is missing
+            Directory.CreateDirectory("c:\\HandyCAN3");
             using (FileStream fs = File.Create("c:\\HandyCAN3\\" + reportTitleStr))
             {
                 AddHeader(fs);
