@@ -130,9 +130,8 @@ namespace Quanetia.Hardware.Protocols.STP
         /// </summary>
         public STPError ConnectFirstDevice(STPDeviceType deviceType)
         {
-            // A device still connected is closed first, so its connection is not left open.
-            if (m_Device != null)
-                m_Device.Close();
+            // A device still connected is released first, so its connection is not left open.
+            DisconnectDevice();
             m_Device = null;
 
             if (!ftdi.IsHardwareDriverLoaded)
