@@ -14,15 +14,14 @@ namespace Quanetia.Hardware.Programming
     {
         public AVG600()
         {
-            base.ProductSeries = "AVG600 Series";
-            base.Processor = LPC2xxx.Devices.LPC2129;
+            this.ProductSeries = "AVG600 Series";
+            this.Processor = LPC2xxx.Devices.LPC2129;
             // Clock is given in kHz, so "10000" is 10 MHz; LPC2xxx.Connect only accepts 1 to 14
             // MHz after dividing by 1000.
-            base.ProcessorClock = "10000";
-            // 0x9600 is 38400 baud for bootloader programming; 0x1c200 below is 115200 baud.
-            base.DefaultProgrammingBaudRate = 0x9600;
-            base.ProgrammingBaudRate = base.DefaultProgrammingBaudRate;
-            base.BaudRates = new int[] { 0x1c200 };
+            this.ProcessorClock = "10000";
+            this.DefaultProgrammingBaudRate = 38400;
+            this.ProgrammingBaudRate = this.DefaultProgrammingBaudRate;
+            this.BaudRates = new int[] { 115200 };
         }
 
         public override bool GetDeviceInfo(out AVGDeviceInfo info)
@@ -39,23 +38,22 @@ namespace Quanetia.Hardware.Programming
                 // Up to five tries, each costing at least 1.5 seconds of settling time.
                 for (int i = 0; i < 5; i++)
                 {
-                    byte[] buffer1 = new byte[] { 0x1b };
-                    base.Device.Write(buffer1);
-                    // 0x5dc is 1500 ms, giving the application time to act on the escape byte
-                    // before the query.
-                    Thread.Sleep(0x5dc);
-                    base.Device.Write("?");
-                    bool flag = false;
+                    this.Device.Write(new byte[] { 0x1b });
+                    // 1500 ms gives the application time to act on the escape byte before the
+                    // query.
+                    Thread.Sleep(1500);
+                    this.Device.Write("?");
+                    bool parsed = false;
                     try
                     {
                         // A parse exception counts as a failed try, so the loop moves on to the
                         // next attempt.
-                        flag = info.Parse(base.Device.Response());
+                        parsed = info.Parse(this.Device.Response());
                     }
                     catch
                     {
                     }
-                    if (flag)
+                    if (parsed)
                     {
                         return true;
                     }
@@ -73,24 +71,24 @@ namespace Quanetia.Hardware.Programming
         /// </summary>
         public override bool GetExtendedResult()
         {
-            bool flag = false;
-            string str = "";
-            base.ReportProgress(80, "Running Tests ...");
+            bool ret = false;
+            string reply = "";
+            this.ReportProgress(80, "Running Tests ...");
             try
             {
-                base.ReportProgress(90, "Running Tests ...");
+                this.ReportProgress(90, "Running Tests ...");
                 Trace.Write(".");
-                int num2 = 0;
+                int tries = 0;
                 // Three tries; a read timeout just retries, and any other exception goes up to the
                 // caller.
-                while (num2++ < 3)
+                while (tries++ < 3)
                 {
                     try
                     {
-                        base.Device.Port.Flush();
-                        base.Device.Port.Write("*");
-                        str = base.Device.Port.ReadLine();
-                        if (str.Length > 0)
+                        this.Device.Port.Flush();
+                        this.Device.Port.Write("*");
+                        reply = this.Device.Port.ReadLine();
+                        if (reply.Length > 0)
                         {
                             break;
                         }
@@ -103,29 +101,28 @@ namespace Quanetia.Hardware.Programming
                         }
                     }
                 }
-                string[] strArray = str.Split(new char[] { ',' });
+                string[] fields = reply.Split(new char[] { ',' });
                 // Fewer than four fields, including an empty reply after all retries, leaves the
                 // result false without raising an error.
-                if (strArray.Length >= 4)
+                if (fields.Length >= 4)
                 {
-                    base.IMEI = strArray[0];
-                    string str2 = "IMEI = " + base.IMEI;
-                    base.ReportInformation(str2);
-                    flag = true;
+                    this.IMEI = fields[0];
+                    this.ReportInformation("IMEI = " + this.IMEI);
+                    ret = true;
                 }
-                base.ReportProgress(100, "Complete");
+                this.ReportProgress(100, "Complete");
             }
-            catch (LPC2xxx.LPC2xxxException exception2)
+            catch (LPC2xxx.LPC2xxxException e)
             {
-                base.ReportError(exception2.Message);
-                flag = false;
+                this.ReportError(e.Message);
+                ret = false;
             }
-            return flag;
+            return ret;
         }
 
         public override bool HardwareReset()
         {
-            return (base.Device.IsOpen && base.Device.HardwareReset());
+            return (this.Device.IsOpen && this.Device.HardwareReset());
         }
 
         public override bool Identify(out string uniqueid)
