@@ -388,8 +388,8 @@ namespace Quanetia.Hardware.Programming
             LPC2xxxDevice deviceInfo = this.GetDeviceInfo(this.cpuid);
             if (deviceInfo != null)
             {
-                uint num = deviceInfo.RAMStartAddress + Address;
-                if (!this.Command("G " + num.ToString() + " A", bExpectResult ? "0" : null, 1000))
+                uint ramAddress = deviceInfo.RAMStartAddress + Address;
+                if (!this.Command("G " + ramAddress.ToString() + " A", bExpectResult ? "0" : null, 1000))
                 {
                     throw new LPC2xxxException("ARM did not accept GO command");
                 }
@@ -498,79 +498,50 @@ namespace Quanetia.Hardware.Programming
 
         /// <summary>
         /// Builds the known parts' flash sector-size maps, and the constructor arguments include
-        /// the ID the bootloader reports. list, list2, list3 and list5 are built but not
-        /// registered.
+        /// the ID the bootloader reports.
         /// </summary>
         private void InitDevices()
         {
             int i;
-            List<int> list = new List<int>();
-            for (i = 0; i < 15; i++)
-            {
-                list.Add(0x2000);
-            }
-            List<int> list2 = new List<int>();
-            for (i = 0; i < 8; i++)
-            {
-                list2.Add(0x1000);
-            }
-            List<int> list3 = new List<int>();
-            for (i = 0; i < 15; i++)
-            {
-                list3.Add(0x2000);
-            }
-            List<int> list4 = new List<int>();
+            List<int> lpc2129Sectors = new List<int>();
             for (i = 0; i < 17; i++)
             {
-                list4.Add(0x2000);
+                lpc2129Sectors.Add(0x2000);
             }
             // Sectors 8 and 9 are 64 KB and the rest are 8 KB, so 17 sectors total 256 KB.
-            list4[8] = 0x10000;
-            list4[9] = 0x10000;
-            List<int> list5 = new List<int>();
+            lpc2129Sectors[8] = 0x10000;
+            lpc2129Sectors[9] = 0x10000;
+            List<int> lpc2388Sectors = new List<int>();
             for (i = 0; i < 8; i++)
             {
-                list5.Add(0x1000);
+                lpc2388Sectors.Add(0x1000);
             }
-            for (i = 8; i < 0x16; i++)
+            for (i = 8; i < 22; i++)
             {
-                list5.Add(0x8000);
+                lpc2388Sectors.Add(0x8000);
             }
-            for (i = 0x16; i < 0x1b; i++)
+            for (i = 22; i < 28; i++)
             {
-                list5.Add(0x1000);
+                lpc2388Sectors.Add(0x1000);
             }
-            List<int> list6 = new List<int>();
+            List<int> lpc2468Sectors = new List<int>();
             for (i = 0; i < 8; i++)
             {
-                list6.Add(0x1000);
+                lpc2468Sectors.Add(0x1000);
             }
-            for (i = 8; i < 0x16; i++)
+            for (i = 8; i < 22; i++)
             {
-                list6.Add(0x8000);
+                lpc2468Sectors.Add(0x8000);
             }
-            for (i = 0x16; i < 0x1c; i++)
+            for (i = 22; i < 27; i++)
             {
-                list6.Add(0x1000);
-            }
-            List<int> list7 = new List<int>();
-            for (i = 0; i < 8; i++)
-            {
-                list7.Add(0x1000);
-            }
-            for (i = 8; i < 0x16; i++)
-            {
-                list7.Add(0x8000);
-            }
-            for (i = 0x16; i < 0x1b; i++)
-            {
-                list7.Add(0x1000);
+                lpc2468Sectors.Add(0x1000);
             }
             this.devices.Clear();
-            this.devices.Add(Devices.LPC2129, new LPC2xxxDevice("LPC2129", 0x0201FF13, 0x100, 0x10, 0x11, 0x2000, list4));
-            this.devices.Add(Devices.LPC2292, new LPC2xxxDevice("LPC2292", 0x0401FF13, 0x100, 0x10, 0x11, 0x2000, list4));
-            this.devices.Add(Devices.LPC2388, new LPC2xxxDevice("LPC2388", 0x1800FF35, 0x200, 0x60, 0x1c, 0x1000, list6));
-            this.devices.Add(Devices.LPC2468, new LPC2xxxDevice("LPC2468", 0x0603FF35, 0x200, 0x60, 0x1b, 0x1000, list7));
+            this.devices.Add(Devices.LPC2129, new LPC2xxxDevice("LPC2129", 0x0201FF13, 256, 16, 17, 0x2000, lpc2129Sectors));
+            this.devices.Add(Devices.LPC2292, new LPC2xxxDevice("LPC2292", 0x0401FF13, 256, 16, 17, 0x2000, lpc2129Sectors));
+            this.devices.Add(Devices.LPC2388, new LPC2xxxDevice("LPC2388", 0x1800FF35, 512, 96, 28, 0x1000, lpc2388Sectors));
+            this.devices.Add(Devices.LPC2468, new LPC2xxxDevice("LPC2468", 0x0603FF35, 512, 96, 27, 0x1000, lpc2468Sectors));
         }
 
         public bool IsOpen
@@ -944,7 +915,7 @@ namespace Quanetia.Hardware.Programming
             LPC2xxxDevice deviceInfo = this.GetDeviceInfo(this.cpuid);
             if (deviceInfo != null)
             {
-                uint tt = deviceInfo.RAMStartAddress + address;
+                uint ramAddress = deviceInfo.RAMStartAddress + address;
 
                 if (length != this.blocksize)
                 {
@@ -954,7 +925,7 @@ namespace Quanetia.Hardware.Programming
                 {
                     return WriteErrorCodes.InvalidBufferPosition;
                 }
-                if ((tt % this.blocksize) != 0)
+                if ((ramAddress % this.blocksize) != 0)
                 {
                     return WriteErrorCodes.ByteBoundryError;
                 }
@@ -965,7 +936,7 @@ namespace Quanetia.Hardware.Programming
                     crc += data[i];
                 }
 
-                if (!this.Command("W " + tt.ToString() + " " + length.ToString(), "0", 1000))
+                if (!this.Command("W " + ramAddress.ToString() + " " + length.ToString(), "0", 1000))
                 {
                     return WriteErrorCodes.NotAcceptingWriteMemory;
                 }
@@ -995,7 +966,7 @@ namespace Quanetia.Hardware.Programming
             char temp;
             if (b == 0)
             {
-                temp = (char)('`');
+                temp = '`';
             }
             else
             {
