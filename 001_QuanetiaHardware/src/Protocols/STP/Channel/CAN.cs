@@ -292,8 +292,8 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
             {
                 for (int i = timeout; i > 0; i -= 10)
                 {
-                    int num;
-                    m_Device.GetChannelStatus(m_Channel, out num, out channelOut);
+                    int channelIn;
+                    m_Device.GetChannelStatus(m_Channel, out channelIn, out channelOut);
                     if (channelOut <= 1) // End of transmission on CAN1 or CAN2
                         break;
 
@@ -407,11 +407,11 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
                 // carries this interface number.
                 do
                 {
-                    int num = recv_buff.Length;
+                    int bufferLength = recv_buff.Length;
                     int len = 0;
 
                     long start = DateTime.Now.Ticks;
-                    STPError error = m_Channel.RecvData(ref recv_buff, num, ref len, (int)(ticks / MS_TO_TICKS));
+                    STPError error = m_Channel.RecvData(ref recv_buff, bufferLength, ref len, (int)(ticks / MS_TO_TICKS));
 
                     if (ticks > 0) // Reduce the timeout by the needed time....
                         ticks -= DateTime.Now.Ticks - start;
@@ -458,7 +458,7 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
             {
                 do
                 {
-                    int num = recv_buff.Length;
+                    int bufferLength = recv_buff.Length;
                     int len = 0;
 
                     long start = DateTime.Now.Ticks;
@@ -466,7 +466,7 @@ namespace Quanetia.Hardware.Protocols.STP.Channel
                     if (m_Channel == null)
                         break;
 
-                    error = m_Channel.RecvData(ref recv_buff, num, ref len, timeout);
+                    error = m_Channel.RecvData(ref recv_buff, bufferLength, ref len, timeout);
 
                     if (timeout > 0) // Reduce the timeout by the needed time....
                         timeout -= (int)((DateTime.Now.Ticks - start) / MS_TO_TICKS);
