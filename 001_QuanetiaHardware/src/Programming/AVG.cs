@@ -72,7 +72,7 @@ namespace Quanetia.Hardware.Programming
         private string filename = string.Empty;
         private string productSeries = "Unknown";
         protected uint serialNumber = 0; // to be derived from the device info structure and the derived class then that.
-        private uint configurtaion = 0;
+        private uint configuration = 0;
         private uint releaseTestConfiguration = 0;
         private LPC2xxx.Devices processor;
         private string processorClock = "10000";
@@ -235,11 +235,11 @@ namespace Quanetia.Hardware.Programming
         {
             get
             {
-                return configurtaion;
+                return configuration;
             }
             set
             {
-                configurtaion = value;
+                configuration = value;
             }
         }
 
@@ -378,8 +378,7 @@ namespace Quanetia.Hardware.Programming
             // The codes are compared with character values, so the board reports results as ASCII:
             // '1' (49) is a pass, and '2' onward through 'O' name the failing subsystem. Passing
             // the digit 1 rather than the character '1' gives "Unknown !!!".
-            int nCode = (int)(resultCode);
-            switch (nCode)
+            switch (resultCode)
             {
                 case '1': return "Passed";
                 case '2': return "SPI";
@@ -940,7 +939,7 @@ namespace Quanetia.Hardware.Programming
                     {
                         // Bytes 1 to 8 are packed big-endian into the unique ID, so buffer[1] ends
                         // up in the top 8 bits. The tenth byte read (buffer[9]) is not used.
-                        uniqueid = (ulong)((ulong)(uniqueid << 8) | (ulong)buffer[counter2]);
+                        uniqueid = (uniqueid << 8) | buffer[counter2];
                     }
                 }
                 else

@@ -195,7 +195,7 @@ namespace Quanetia.Hardware.Programming
                             }
 
 
-                            this.ReportBeginning((int)maxBlock);
+                            this.ReportBeginning(maxBlock);
                             this.ReportInformation("Writing to " + (executeRAM ? "RAM" : "FLASH") + " ...");
 
                             // Write all blocks that contain valid data
@@ -205,7 +205,7 @@ namespace Quanetia.Hardware.Programming
                             // maxBlock is inclusive, so the loop visits maxBlock + 1 blocks.
                             for (; index <= maxBlock; index++)
                             {
-                                if (this.decoder.IsBlockValid((UInt32)index))
+                                if (this.decoder.IsBlockValid(index))
                                 {
                                     for (retry = 0; retry < 4; retry++)
                                     {
@@ -477,7 +477,7 @@ namespace Quanetia.Hardware.Programming
         
                             // Progress here is based on the number of valid blocks, not maxBlock,
                             // so it reaches 100% on the last valid block.
-                            this.ReportBeginning((int)blocksToWrite);
+                            this.ReportBeginning(blocksToWrite);
         
                             // Write all blocks that contain valid data
                             int blockCount = 0;
@@ -485,7 +485,7 @@ namespace Quanetia.Hardware.Programming
                             int fail = 0;
                             for (UInt32 index = 0; index <= maxBlock; index++)
                             {
-                                if (this.decoder.IsBlockValid((UInt32)index))
+                                if (this.decoder.IsBlockValid(index))
                                 {
                                     for (retry = 0; retry < 4; retry++)
                                     {

@@ -273,7 +273,7 @@ namespace Quanetia.IO.Ports
                 case ConnectionTypes.USB:
                     if( usb != null )
                     {
-                        uid = (ulong)usb.GetUID();
+                        uid = usb.GetUID();
                     }
                 break;
             }

@@ -15,8 +15,7 @@ namespace Quanetia.IO.Ports
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
             if (key != null)
             {
-                string[] sub = new string[key.ValueCount];
-                sub = key.GetValueNames();
+                string[] sub = key.GetValueNames();
                 key.Close();
                 return sub;
             }
