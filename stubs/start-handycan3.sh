@@ -14,5 +14,5 @@ socat pty,raw,echo=0,link=/dev/ttyUSB0 pty,raw,echo=0,link=$device &
 trap 'kill $(jobs -p) 2> /dev/null' EXIT
 while [ ! -e /dev/ttyUSB0 ] || [ ! -e $device ]; do sleep 0.1; done
 mono stubs/HandyCAN3Device/bin/Debug/net48/HandyCAN3Device.exe --port $device "$@" &
-cd 002_HandyCAN3/bin/Debug/net48
+cd HandyCAN3/bin/Debug/net48
 mono HandyCAN3.exe
