@@ -10,7 +10,7 @@ using static Quanetia.Hardware.Tests.TestFiles;
 namespace Quanetia.Hardware.Tests
 {
     /// <summary>
-    /// The library's AVG jobs as a production-line caller runs them, over a pty pair to the
+    /// The library's AVG operations as a production-line caller runs them, over a pty pair to the
     /// stubs/HandyCAN3Device stand-in.
     /// </summary>
     public class AVGTests

@@ -10,7 +10,7 @@ using static Quanetia.Hardware.Tests.TestFiles;
 namespace Quanetia.Hardware.Tests
 {
     /// <summary>
-    /// The HandyCAN3 window's jobs, driven as frmMain drives them, over a pty pair to the
+    /// The HandyCAN3 window's operations, driven as frmMain drives them, over a pty pair to the
     /// stubs/HandyCAN3Device stand-in.
     /// </summary>
     public class HandyCANTests

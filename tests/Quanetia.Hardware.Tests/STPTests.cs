@@ -9,7 +9,7 @@ using Xunit;
 namespace Quanetia.Hardware.Tests
 {
     /// <summary>
-    /// The STP gateway jobs through STPSession and STPDevice, over the stubs/FTD2XX_NET stand-in
+    /// The STP gateway operations through STPSession and STPDevice, over the stubs/FTD2XX_NET stand-in
     /// and the gateway it emulates.
     /// </summary>
     public class STPTests
