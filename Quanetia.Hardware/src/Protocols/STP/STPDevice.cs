@@ -798,9 +798,9 @@ namespace Quanetia.Hardware.Protocols.STP
                     // serial, otherwise by serial number.
                     if (device.m_SerialNumber.StartsWith("AVG"))
                     {
-                        uint sl = 0;
-                        uint.TryParse(device.m_SerialNumber.Remove(0, 3).Trim(), out sl);
-                        ftstatus = device.m_FTDI.OpenByLocation(sl);
+                        uint location = 0;
+                        uint.TryParse(device.m_SerialNumber.Remove(0, 3).Trim(), out location);
+                        ftstatus = device.m_FTDI.OpenByLocation(location);
                     }
                     else
                     {
@@ -965,16 +965,16 @@ namespace Quanetia.Hardware.Protocols.STP
                             serialNumberToCheck = serialNumberToCheck.Remove(0, 3);
                             serialNumberToCheck = serialNumberToCheck.Trim();
 
-                            uint sl = 0;
+                            uint location = 0;
                             try
                             {
-                                sl = uint.Parse(serialNumberToCheck);
+                                location = uint.Parse(serialNumberToCheck);
                             }
                             catch
                             {
-                                sl = 0;
+                                location = 0;
                             }
-                            ftstatus = m_FTDI.OpenByLocation(sl);
+                            ftstatus = m_FTDI.OpenByLocation(location);
                         }
                         else
                         {
@@ -1024,13 +1024,13 @@ namespace Quanetia.Hardware.Protocols.STP
             CreateChannelReceiveNotification(ManagementChannel, ManagementChannelEvent);
             m_deviceStatus = STPDeviceStatus.Online;
             // try v2 with no version specified
-            int retires = 3;
+            int retries = 3;
             STPVersion trial = STPVersion.Version2;
             // Each try sends a heartbeat, which is a time request. trial records a candidate
             // version, but Version is never assigned from it, so frames keep using the current
             // Version. After 3 rounds that all fail, about 3 s of sleeps plus the timeouts, the
             // open fails.
-            while (retires-- > 0)
+            while (retries-- > 0)
             {
                 trial = STPVersion.Version2;
                 if (SendHeartBeat(true) == STPError.OK)
