@@ -508,7 +508,7 @@ namespace Quanetia.Hardware.Programming
             {
                 lpc2129Sectors.Add(0x2000);
             }
-            // Sectors 8 and 9 are 64 KB and the rest are 8 KB, so 17 sectors total 256 KB.
+            // Sectors 8 and 9 are 64 KB and the rest are 8 KB, so the 17 sectors hold 248 KB.
             lpc2129Sectors[8] = 0x10000;
             lpc2129Sectors[9] = 0x10000;
             List<int> lpc2388Sectors = new List<int>();
