@@ -794,18 +794,8 @@ namespace Quanetia.Hardware.Protocols.STP
             switch (device.m_deviceType)
             {
                 case STPDeviceType.USB:
-                    // This reopens the way Open did, from m_SerialNumber: by location for an "AVG"
-                    // serial, otherwise by serial number.
-                    if (device.m_SerialNumber.StartsWith("AVG"))
-                    {
-                        uint location = 0;
-                        uint.TryParse(device.m_SerialNumber.Remove(0, 3).Trim(), out location);
-                        ftstatus = device.m_FTDI.OpenByLocation(location);
-                    }
-                    else
-                    {
-                        ftstatus = device.m_FTDI.OpenBySerialNumber(device.m_SerialNumber);
-                    }
+                    // This reopens the way Open did, from m_SerialNumber.
+                    ftstatus = device.OpenFTDI();
                     if (ftstatus == FTDI.FT_STATUS.FT_OK)
                     {
                         ftstatus = device.m_FTDI.ResetDevice();
@@ -820,14 +810,7 @@ namespace Quanetia.Hardware.Protocols.STP
                         device.m_FTDI.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, device.hRecDataEvent);
                         if (device.m_bThreadRunning == false)
                         {
-                            device.m_bQuitWorkerThread = false;
-                            device.m_WorkerThread = new Thread(new ParameterizedThreadStart(WorkerThread));
-                            device.m_WorkerThread.Name = "Worker Thread";
-                            device.m_WorkerThread.Start(device);
-                            while (device.m_bThreadRunning == false)
-                            {
-                                Thread.Sleep(10);
-                            }
+                            device.StartWorkerThread();
                         }
                     }
                     break;
@@ -916,6 +899,49 @@ namespace Quanetia.Hardware.Protocols.STP
             return false;
         }
         /// <summary>
+        /// Opens the FTDI handle for m_SerialNumber, for Open and RestartThread alike.
+        /// </summary>
+        private FTDI.FT_STATUS OpenFTDI()
+        {
+            string serialNumberToCheck = m_SerialNumber;
+            // Serial numbers with the "AVG" prefix are opened by USB location. The rest of the
+            // string, trimmed, is parsed as the location ID, and anything that cannot be parsed
+            // falls back to location 0.
+            if (serialNumberToCheck.StartsWith("AVG"))
+            {
+                serialNumberToCheck = serialNumberToCheck.Remove(0, 3);
+                serialNumberToCheck = serialNumberToCheck.Trim();
+
+                uint location = 0;
+                try
+                {
+                    location = uint.Parse(serialNumberToCheck);
+                }
+                catch
+                {
+                    location = 0;
+                }
+                return m_FTDI.OpenByLocation(location);
+            }
+            return m_FTDI.OpenBySerialNumber(m_SerialNumber);
+        }
+
+        /// <summary>
+        /// Starts the worker thread and waits, with no timeout, until it is in its loop.
+        /// </summary>
+        private void StartWorkerThread()
+        {
+            m_bQuitWorkerThread = false;
+            m_WorkerThread = new Thread(new ParameterizedThreadStart(WorkerThread));
+            m_WorkerThread.Name = "Worker Thread";
+            m_WorkerThread.Start(this);
+            while (m_bThreadRunning == false)
+            {
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
         /// Open a STP device for communication
         /// </summary>
         /// <param name="deviceType">STP device type</param>
@@ -956,30 +982,7 @@ namespace Quanetia.Hardware.Protocols.STP
                         {
                             Close();
                         }
-                        string serialNumberToCheck = m_SerialNumber;
-                        // Serial numbers with the "AVG" prefix are opened by USB location. The
-                        // rest of the string, trimmed, is parsed as the location ID, and anything
-                        // that cannot be parsed falls back to location 0.
-                        if (serialNumberToCheck.StartsWith("AVG"))
-                        {
-                            serialNumberToCheck = serialNumberToCheck.Remove(0, 3);
-                            serialNumberToCheck = serialNumberToCheck.Trim();
-
-                            uint location = 0;
-                            try
-                            {
-                                location = uint.Parse(serialNumberToCheck);
-                            }
-                            catch
-                            {
-                                location = 0;
-                            }
-                            ftstatus = m_FTDI.OpenByLocation(location);
-                        }
-                        else
-                        {
-                            ftstatus = m_FTDI.OpenBySerialNumber(m_SerialNumber);
-                        }
+                        ftstatus = OpenFTDI();
                         if (ftstatus == FTDI.FT_STATUS.FT_OK)
                         {
                             ftstatus = m_FTDI.ResetDevice();
@@ -993,15 +996,7 @@ namespace Quanetia.Hardware.Protocols.STP
                             // FTDI.SetDataCharacteristics as stop bits and parity.
                             m_FTDI.SetDataCharacteristics(8, 0, 0);
                             Thread.Sleep(300);
-                            m_bQuitWorkerThread = false;
-                            m_WorkerThread = new Thread(new ParameterizedThreadStart(WorkerThread));
-                            m_WorkerThread.Name = "Worker Thread";                            
-                            m_WorkerThread.Start(this);
-                            // This waits with no timeout until the worker thread is in its loop.
-                            while (m_bThreadRunning == false)
-                            {
-                                Thread.Sleep(10);
-                            }
+                            StartWorkerThread();
                         }
                         else
                         {
